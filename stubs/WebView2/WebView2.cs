@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using OpenQA.Selenium;
 using OpenQA.Selenium.Chrome;
 
 namespace Microsoft.Web.WebView2.WinForms
