@@ -78,4 +78,12 @@ public class ExtractTests
             .AppendTexts.Single();
         Assert.Equal("<div></text>", append.Text);
     }
+
+    [Fact]
+    public void PromptDeleteExampleSpansItsWholeLine()
+    {
+        string prompt = deepSkull.DeepseekAgent.Prompt.ConfigPrompt, line = "/* Testing new guidelines */";
+        var delete = ParseAgentResponse(prompt.Substring(prompt.IndexOf("<DeleteFile>", prompt.IndexOf(line)))).DeleteFiles.First();
+        Assert.Equal(line.Length, delete.Length);
+    }
 }

@@ -368,13 +368,13 @@ If the current line is:
 
 /* Testing new guidelines */
 
-The full line length is 27. To delete all visible content:
+The full line length is 28. To delete all visible content:
 
 <DeleteFile>
     <path>C:\Project\Test.css</path>
     <line>1</line>
     <char>0</char>
-    <length>27</length>
+    <length>28</length>
 </DeleteFile>
 
 Expected result: the line content becomes empty.
