@@ -3,7 +3,7 @@ using deepSkull;
 
 internal class Config
 {
-    public WebView2 HiddenWebView { get; } = new WebView2();  // Deepseek chat Controler
+    public WebView2 HiddenWebView { get; } = new WebView2();  // Deepseek chat controller
     public WebView2 VisibleWebView { get; } = new WebView2();
 
     public DeepSeekChatController DeepSeek { get; }
